@@ -25,21 +25,6 @@ public string? ImageUrl { get; set; }
         public string? Error { get; set; }
     }
 
-    private async Task<ProgressiveRangePlan> ProbeParallelProgressiveAsync(Uri url, CancellationToken token)
-    {
-        await using var stream = await Client.GetStreamAsync(url, token);
-        var id = await ReadBoundedRangeAsync(stream, 0, 65535, token);
-        // The first 64 KiB must hold an MP4 ftyp box at offset 4, and a "dash" brand at offset 8
-        // is turned away; anything else is reported as an unsupported layout.
-        if (id.Length < 32 || !id.AsSpan(4, 4).SequenceEqual("ftyp"u8) || id.AsSpan(8, 4).SequenceEqual("dash"u8))
-            throw new IOException("unsupported_dash_layout");
-        var length = await ProbeRangeLengthAsync(url, token);
-        // Files under 1 MiB are not split into parallel ranges and are reported the same way.
-        if (length < 1024L * 1024L)
-            throw new IOException("unsupported_dash_layout");
-        return new ProgressiveRangePlan(SplitRanges(length));
-    }
-
     private static (long Start, long End)[] SplitRanges(long length, int connections = 3)
     {
         // Clamping to the length means a file shorter than the connection count gets one range per
@@ -59,81 +44,6 @@ public string? ImageUrl { get; set; }
             start += segment;
         }
         return ranges;
-    }
-
-    private async Task DownloadParallelProgressiveAsync(Entry e, Uri url, ProgressiveRangePlan plan, CancellationToken token)
-    {
-        var directory = AppStorage.DownloadDirectory(e.Id);
-        var partialDirectories = new string[plan.Ranges.Length];
-        for (var index = 0; index < plan.Ranges.Length; index++)
-        {
-            partialDirectories[index] = AppStorage.CreateUniqueDirectory(directory, ".progressive-part");
-        }
-        var merged = CreateDownloadTemporaryFile(e.Id, e.Extension);
-        var scan = CreateDownloadTemporaryFile(e.Id, e.Extension);
-        var completeSha = SHA256.Create();
-        var edgeSha = SHA256.Create();
-        try
-        {
-            ProgressiveProgressGate? progress = null;
-            // The gate's progress is mapped onto 55..100, so verification never reports below 55
-            // percent; the lambda reads the gate through the captured variable, which is set
-            // before any callback can run.
-            progress = new ProgressiveProgressGate(plan.Ranges.Length, _ => new
-            {
-                downloadId = e.Id,
-                key = "offline_video_progress",
-                value = 55 + 45 * progress!.Percentage,
-                status = "VERIFYING"
-            });
-            var tasks = plan.Ranges.Select((range, index) => VerifyAndOpenRangeAsync(e.Id, url, range.Start, range.End, directory, partialDirectories[index], e.Extension, index, progress, token)).ToArray();
-            var results = await Task.WhenAll(tasks);
-            var buffer = new byte[4 * 1024 * 1024];
-            await using (var output = new FileStream(merged, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.SequentialScan))
-            {
-                // Range results are written in plan order, so the merged file matches the source
-                // byte order however the range tasks finished.
-                for (var index = 0; index < results.Length; index++)
-                {
-                    results[index].Stream.Position = 0;
-                    while (true)
-                    {
-                        var read = await results[index].Stream.ReadAsync(buffer, token);
-                        if (read == 0) break;
-                        var chunk = buffer.AsSpan(..read);
-                        output.Write(chunk);
-                        completeSha.TransformBlock(chunk.ToArray(), 0, read, null, 0);
-                        // The edge hash covers only the ranges before the last, taking at most the
-                        // last 1 MiB of each read chunk rather than of each range.
-                        if (index < results.Length - 1)
-                        {
-                            var edgeBytes = (int)Math.Min(1024 * 1024, read);
-                            var start = read - edgeBytes;
-                            edgeSha.TransformBlock(chunk[start..].ToArray(), 0, edgeBytes, null, 0);
-                        }
-                    }
-                    results[index].Stream.Dispose();
-                }
-            }
-            // The merged file is validated before the hashes are finalised, so a validation
-            // failure leaves both hashes unfinished until disposal.
-            var media = await ValidateProgressiveMediaFileAsync(merged, TotalSizeForLocalFile(directory, e.Extension), e.Extension, scan, token);
-            completeSha.TransformFinalBlock([], 0, 0);
-            edgeSha.TransformFinalBlock([], 0, 0);
-            var result = new DownloadResult(e.Id, new DownloadHash(completeSha.Hash!, edgeSha.Hash!), media, ResumeMetadata: results[0].Metadata, AllowExisting: false);
-            await CommitAndCompleteAsync(e, directory, merged, null, result, token);
-            // The scan file and part directories are cleaned up only after a successful commit;
-            // the finally block removes the scan file on every path.
-            TryDelete(scan);
-            foreach (var partialDirectory in partialDirectories)
-                TryDelete(partialDirectory);
-        }
-        finally
-        {
-            completeSha.Dispose();
-            edgeSha.Dispose();
-            TryDelete(scan);
-        }
     }
 
     private static string SafeDownloadError(Exception ex)
@@ -205,16 +115,9 @@ public string? ImageUrl { get; set; }
             e.Error = null;
             e.SpeedBytesPerSecond = 0;
             e.Percentage = -1;
-            // Artwork is looked up again on every start, so a failed lookup clears an earlier
-            // image URL.
-            e.ImageUrl = WindowsProviders.EnrichMedia(url.AbsoluteUri, e.Title, e.Kind)?.ImageUrl;
             Save();
             Publish();
-            var directory = AppStorage.DownloadDirectory(e.Id);
-            AppStorage.CreateProtectedByteDirectory(directory);
-            var temporaryFile = Path.Combine(directory, $"media.{e.Extension}");
-            var result = await DownloadMedia(e.Id, url, directory, temporaryFile, e.Extension, token);
-            await CommitAndCompleteAsync(e, directory, temporaryFile, null, result, token);
+            await DownloadMedia(e, url, token);
             completed = true;
             return;
         }
@@ -312,8 +215,6 @@ public string? ImageUrl { get; set; }
         public string LastSegmentSha256 { get; set; } = "";
     }
 
-    private sealed partial record DownloadSourceProbe(Uri Url, string Kind, string Extension, string MediaType, bool PartialRanges, long Length);
-
     public void Dispose()
     {
         lock (_sync)
@@ -329,7 +230,7 @@ public string? ImageUrl { get; set; }
         Save();
     }
 
-    internal static TimeSpan? ParseXmlDuration(string? value)
+    internal static TimeSpan? ParseIso8601Duration(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         try { return XmlConvert.ToTimeSpan(value); }

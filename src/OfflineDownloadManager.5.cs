@@ -8,6 +8,8 @@ namespace BRILAVO.Player.Windows;
 
 internal sealed partial class OfflineDownloadManager : IDisposable
 {
+    private static readonly TimeSpan ProgressiveStreamReadTimeout = TimeSpan.FromSeconds(30);
+
     private async Task RunParallelProgressiveDownloadAsync(Entry e, Uri url, ProgressiveRangePlan plan, CancellationToken token)
     {
         var ranges = SplitRanges(plan.TotalBytes, 3);
@@ -54,10 +56,9 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             if (progress[i] >= expected) return;
             var done = progress[i] > 0;
             using HttpRequestMessage request = new(HttpMethod.Get, url);
-            request.Headers.TryAddWithoutValidation("Cookie", plan.Cookies);
-            request.Headers.TryAddWithoutValidation("Referer", plan.Referer);
+            ApplyProviderDownloadHeaders(request);
             request.Headers.Range = new(range.Start + progress[i], range.End);
-            using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
+            using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
             // A fresh piece must get 206 with a Content-Range ending at this range's end.
             // Otherwise it returns without writing, and the sum check after WhenAll reports
             // incomplete_download.
@@ -73,7 +74,8 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                 token.ThrowIfCancellationRequested();
                 // Each read gets its own timeout. It becomes an IOException only when the caller's
                 // token was not the one cancelled.
-                var readTimeout = new CancellationTokenSource(playback.ProgressiveStreamReadTimeout);
+                using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+                readTimeout.CancelAfter(ProgressiveStreamReadTimeout);
                 int n;
                 try { n = await input.ReadAsync(buffer, readTimeout.Token); }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested) { throw new IOException("progressive_read_timeout"); }

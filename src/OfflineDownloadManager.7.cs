@@ -2,14 +2,6 @@ using System.IO;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.UI;
-using Microsoft.UI.Windowing;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Text;
-using Windows.Graphics;
-using Microsoft.Web.WebView2.Core;
 
 namespace BRILAVO.Player.Windows;
 
@@ -19,7 +11,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
     /// Resolves a playlist URI to a flat segment list. At most one master-to-media hop is followed,
     /// and every failure is an IOException whose message is a short code.
     /// </summary>
-    private static async Task<HlsPlaylist?> LoadHlsPlaylistAsync(Uri start, CancellationToken token)
+    private static async Task<HlsPlaylist> ReadSafeVodHlsSegmentsAsync(Uri start, CancellationToken token)
     {
         Uri currentUri = start;
         // Two passes: the first may be a master playlist, the second must be a media playlist. A
