@@ -139,7 +139,7 @@ public string? ImageUrl { get; set; }
                     return;
                 }
                 // An automatic pause has already set the entry's status, so it is left as it is.
-                if (!_autoPaused.Remove(e.Id))
+                if (!_autoPaused.Contains(e.Id))
                     e.Status = "paused";
                 e.Error = null;
                 Save();
@@ -157,7 +157,7 @@ public string? ImageUrl { get; set; }
                 var safe = SafeDownloadError(ex);
                 // A download paused by the app keeps its error but stays paused, so it can resume
                 // later rather than being marked failed.
-                var pausedByApp = _autoPaused.Remove(e.Id);
+                var pausedByApp = _autoPaused.Contains(e.Id);
                 e.SpeedBytesPerSecond = 0;
                 if (pausedByApp || !IsRetryableDownloadError(safe))
                 {
@@ -186,19 +186,25 @@ public string? ImageUrl { get; set; }
         {
             cts.Dispose();
             var disposed = false;
+            var resume = false;
             lock (_sync)
             {
                 // The running slot is cleared only if it still belongs to this run; a restart in
                 // the catch block has already replaced it with a new token.
-                if (_running.TryGetValue(e.Id, out var running) && ReferenceEquals(running, cts))
-                    _running.Remove(e.Id);
-                _resumeAfterCancel.Remove(e.Id);
+                var owned = _running.TryGetValue(e.Id, out var running) && ReferenceEquals(running, cts);
+                if (owned) _running.Remove(e.Id);
+                // A Resume that came after the catch block still restarts the download below.
+                resume = _resumeAfterCancel.Remove(e.Id) && owned && !completed;
                 disposed = _disposed;
+                // Delete left a running download's files to this writer; they go now that it
+                // has stopped, and the id can be started again.
+                if (_deleting.Remove(e.Id)) DeleteEntryFiles(e);
             }
             // A successful run has already published its state through the commit, and a disposed
             // manager publishes nothing.
             if (!completed && !disposed)
                 Publish();
+            if (resume && !disposed) Resume(e.Id);
         }
     }
 

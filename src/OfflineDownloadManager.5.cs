@@ -74,15 +74,15 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                 token.ThrowIfCancellationRequested();
                 // Each read gets its own timeout. It becomes an IOException only when the caller's
                 // token was not the one cancelled.
-                using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-                readTimeout.CancelAfter(ProgressiveStreamReadTimeout);
+                var readTimeout = new CancellationTokenSource(ProgressiveStreamReadTimeout);
                 int n;
                 try { n = await input.ReadAsync(buffer, readTimeout.Token); }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested) { throw new IOException("progressive_read_timeout"); }
                 if (n == 0) break;
                 await output.WriteAsync(buffer.AsMemory(0, n), token);
-                lock (meterLock) progress[i] += n;
-                var downloaded = completed + Interlocked.Read(in progress[i]);
+                long downloaded;
+                // Every piece's bytes count, so the figure is the whole file's progress.
+                lock (meterLock) { progress[i] += n; downloaded = progress.Sum(); }
                 var now = Stopwatch.GetTimestamp();
                 var elapsed = Stopwatch.GetElapsedTime(meterAt);
                 long speed;

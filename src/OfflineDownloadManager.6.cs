@@ -194,9 +194,9 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             while (true)
             {
                 int read;
-                using (var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(token))
+                // As on the parallel path, each read gets its own timeout.
+                using (var readTimeout = new CancellationTokenSource(ProgressiveStreamReadTimeout))
                 {
-                    readTimeout.CancelAfter(ProgressiveStreamReadTimeout);
                     try { read = await input.ReadAsync(buffer, readTimeout.Token); }
                     catch (OperationCanceledException) when (!token.IsCancellationRequested) { throw new IOException("progressive_read_timeout"); }
                 }

@@ -345,6 +345,8 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             // and no task is launched.
             entry.Status = _playbackActive ? "paused" : "downloading";
             entry.ResumeOnLaunch = true;
+            // Recorded like a download that playback paused, so it starts when playback ends.
+            if (_playbackActive) _autoPaused.Add(id);
             if (!_playbackActive)
             {
                 var cts = new CancellationTokenSource();
@@ -424,23 +426,25 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             _hlsCheckpoints.Remove(id);
             if (entry is not null) RemoveCheckpointFile(entry);
         }
-        // Do not delete files while a writer still owns the path.
-        if (!wasRunning && entry != null)
-        {
-            try
-            {
-                File.Delete(Partial(entry)); File.Delete(Finished(entry));
-                // Piece and segment temp files are removed for indexes 0-2 only.
-                for (var i = 0; i < 3; i++)
-                {
-                    File.Delete(ParallelPiece(entry, i));
-                    File.Delete(HlsSegmentTemp(entry, i));
-                }
-                DeleteDashResources(entry);
-            }
-            catch (IOException) { }
-        }
+        // Do not delete files while a writer still owns the path; its run deletes them when it ends.
+        if (!wasRunning && entry != null) DeleteEntryFiles(entry);
         Save(); Publish();
+    }
+
+    private void DeleteEntryFiles(Entry entry)
+    {
+        try
+        {
+            File.Delete(Partial(entry)); File.Delete(Finished(entry));
+            // Piece and segment temp files are removed for indexes 0-2 only.
+            for (var i = 0; i < 3; i++)
+            {
+                File.Delete(ParallelPiece(entry, i));
+                File.Delete(HlsSegmentTemp(entry, i));
+            }
+            DeleteDashResources(entry);
+        }
+        catch (IOException) { }
     }
 
     public string? GetPlayablePath(string id)

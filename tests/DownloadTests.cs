@@ -37,6 +37,9 @@ public sealed class DownloadTests : Harness
         Assert.Equal(body, File.ReadAllBytes(manager.GetPlayablePath("big")!));
         // More than the probes and one whole-body request: the pieces were fetched as ranges.
         Assert.True(Server.Requests["big.mp4"] >= 5);
+        // The last progress report before completion counts every piece, not one.
+        var last = OfType("offline.progress").Last(m => m.GetProperty("id").GetString() == "big");
+        Assert.True(last.GetProperty("downloadedBytes").GetInt64() > body.Length * 9L / 10, last.ToString());
     }
 
     [Fact]

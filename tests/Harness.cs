@@ -63,7 +63,8 @@ public abstract class Harness : IDisposable
 
     internal JsonElement WaitForStatus(OfflineDownloadManager manager, string id, string status)
     {
-        WaitFor(() => StatusOf(manager, id) is { } s && (s == status || s == "failed"));
+        try { WaitFor(() => StatusOf(manager, id) is { } s && (s == status || s == "failed")); }
+        catch (TimeoutException) { throw new TimeoutException(EntryOf(manager, id)?.ToString()); }
         var entry = EntryOf(manager, id)!.Value;
         Assert.True(status == entry.GetProperty("status").GetString(), entry.ToString());
         return entry;
