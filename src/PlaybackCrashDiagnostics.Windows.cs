@@ -10,7 +10,7 @@ namespace BRILAVO.Player.Windows;
 internal static class PlaybackCrashDiagnosticsWindows
 {
     private static readonly object Gate = new();
-    private static readonly string Root = Path.Combine(
+    internal static readonly string Root = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "BRILAVOPlayerPRO", "Diagnostics");
     private static readonly string SnapshotPath = Path.Combine(Root, "playback-context.json");
