@@ -27,7 +27,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             // Zero-byte manifests and manifests over 4 MiB are rejected before parsing.
             if(manifestBytes.Length<=0||manifestBytes.Length>4194304)throw new IOException("invalid_dash_manifest");
             System.Xml.Linq.XDocument doc;
-            try{doc=System.Xml.Linq.XDocument.Parse(System.Text.Encoding.UTF8.GetString(manifestBytes),System.Xml.Linq.LoadOptions.PreserveWhitespace);}
+            try{doc=System.Xml.Linq.XDocument.Parse(System.Text.Encoding.UTF8.GetString(manifestBytes).TrimStart('\uFEFF'),System.Xml.Linq.LoadOptions.PreserveWhitespace);}
             catch{throw new IOException("invalid_dash_manifest");}
             if(doc.Root is not {} root) throw new IOException("invalid_dash_manifest");
             var ns=root.Name.Namespace;

@@ -121,7 +121,7 @@ public string? ImageUrl { get; set; }
             completed = true;
             return;
         }
-        catch (Exception ex) when (ex is OperationCanceledException || ex is InvalidOperationException or NotSupportedException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is OperationCanceledException || token.IsCancellationRequested && ex is InvalidOperationException or NotSupportedException or System.ComponentModel.Win32Exception)
         {
             lock (_sync)
             {
@@ -184,7 +184,6 @@ public string? ImageUrl { get; set; }
         }
         finally
         {
-            cts.Dispose();
             var disposed = false;
             var resume = false;
             lock (_sync)
@@ -200,6 +199,8 @@ public string? ImageUrl { get; set; }
                 // has stopped, and the id can be started again.
                 if (_deleting.Remove(e.Id)) DeleteEntryFiles(e);
             }
+            // Disposed only once no Pause, Delete or Dispose can reach it through _running.
+            cts.Dispose();
             // A successful run has already published its state through the commit, and a disposed
             // manager publishes nothing.
             if (!completed && !disposed)

@@ -74,7 +74,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                 token.ThrowIfCancellationRequested();
                 // Each read gets its own timeout. It becomes an IOException only when the caller's
                 // token was not the one cancelled.
-                var readTimeout = new CancellationTokenSource(ProgressiveStreamReadTimeout);
+                using var readTimeout = new CancellationTokenSource(ProgressiveStreamReadTimeout);
                 int n;
                 try { n = await input.ReadAsync(buffer, readTimeout.Token); }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested) { throw new IOException("progressive_read_timeout"); }

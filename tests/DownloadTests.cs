@@ -86,7 +86,8 @@ public sealed class DownloadTests : Harness
     [Fact]
     public void StaticDashKeepsTheHigherRepresentationAndRestoresAsCompleted()
     {
-        Server.Serve("dash/movie.mpd", """
+        // The manifest starts with a UTF-8 byte order mark, as many servers send it.
+        Server.Serve("dash/movie.mpd", "\uFEFF" + """
             <?xml version="1.0" encoding="UTF-8"?>
             <MPD xmlns="urn:mpeg:dash:schema:mpd:2011" type="static" mediaPresentationDuration="PT4S">
               <Period>
