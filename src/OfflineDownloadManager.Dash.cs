@@ -1,7 +1,4 @@
 using System.Globalization;
-using System.IO;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Xml;
 
 namespace BRILAVO.Player.Windows;
@@ -16,7 +12,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
         public string Kind { get; set; } = "";
         public string Status { get; set; } = "paused";
         public double Percentage { get; set; } = -1;
-public string? ImageUrl { get; set; }
+        public string? ImageUrl { get; set; }
         public long DownloadedBytes { get; set; }
         public long TotalBytes { get; set; }
         public long SpeedBytesPerSecond { get; set; }

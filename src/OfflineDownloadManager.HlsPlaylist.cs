@@ -1,6 +1,3 @@
-using System.IO;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace BRILAVO.Player.Windows;

@@ -1,11 +1,6 @@
 using System.Diagnostics;
-using System.Buffers;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Headers;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
 
 namespace BRILAVO.Player.Windows;
 

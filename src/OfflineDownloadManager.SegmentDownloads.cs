@@ -26,8 +26,8 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             var manifestBytes=await response.Content.ReadAsByteArrayAsync(token);
             // Zero-byte manifests and manifests over 4 MiB are rejected before parsing.
             if(manifestBytes.Length<=0||manifestBytes.Length>4194304)throw new IOException("invalid_dash_manifest");
-            System.Xml.Linq.XDocument doc;
-            try{doc=System.Xml.Linq.XDocument.Parse(System.Text.Encoding.UTF8.GetString(manifestBytes).TrimStart('\uFEFF'),System.Xml.Linq.LoadOptions.PreserveWhitespace);}
+            XDocument doc;
+            try{doc=XDocument.Parse(System.Text.Encoding.UTF8.GetString(manifestBytes).TrimStart('\uFEFF'),LoadOptions.PreserveWhitespace);}
             catch{throw new IOException("invalid_dash_manifest");}
             if(doc.Root is not {} root) throw new IOException("invalid_dash_manifest");
             var ns=root.Name.Namespace;
@@ -37,7 +37,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                string.Equals(root.Attribute("type")?.Value,"dynamic",StringComparison.OrdinalIgnoreCase))throw new IOException("live_dash_cannot_be_downloaded_as_vod");
             if(doc.Descendants(ns+"ContentProtection").Any())throw new IOException("unsupported_drm_dash");
             var resources=new List<DashResource>();
-            var declaredBaseUrls=new HashSet<System.Xml.Linq.XElement>();
+            var declaredBaseUrls=new HashSet<XElement>();
             int id=0;
             foreach(var period in root.Elements(ns+"Period"))
             {
@@ -65,12 +65,12 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                     set.Elements(ns+"SegmentList").Remove();set.Elements(ns+"SegmentTemplate").Remove();set.Elements(ns+"SegmentBase").Remove();
                     if(segList!=null)
                     {
-                        var newList=new System.Xml.Linq.XElement(ns+"SegmentList");
+                        var newList=new XElement(ns+"SegmentList");
                         // Only timing attributes are copied. Attributes such as startNumber or
                         // media templates are left out because every segment becomes an explicit
                         // local SegmentURL.
                         foreach(var a in segList.Attributes().Where(a=>a.Name.LocalName is "timescale" or "duration" or "presentationTimeOffset"))newList.SetAttributeValue(a.Name,a.Value);
-                        var timeline=segList.Element(ns+"SegmentTimeline");if(timeline!=null)newList.Add(new System.Xml.Linq.XElement(timeline));
+                        var timeline=segList.Element(ns+"SegmentTimeline");if(timeline!=null)newList.Add(new XElement(timeline));
                         var initEl=segList.Element(ns+"Initialization");
                         if(initEl!=null&&!string.IsNullOrWhiteSpace(initEl.Attribute("sourceURL")?.Value))
                         {
@@ -82,7 +82,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                             // list, so each resource's id equals its index and local names stay
                             // unique.
                             resources.Add(new(id++,uri,off,len,path,local));
-                            newList.Add(new System.Xml.Linq.XElement(ns+"Initialization",new System.Xml.Linq.XAttribute("sourceURL",local)));
+                            newList.Add(new XElement(ns+"Initialization",new XAttribute("sourceURL",local)));
                         }
                         foreach(var sl in segList.Elements(ns+"SegmentURL"))
                         {
@@ -93,7 +93,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                             var local=DashLocalName(e,id,uri);
                             var path=Path.Combine(_root,local);
                             resources.Add(new(id++,uri,off,len,path,local));
-                            newList.Add(new System.Xml.Linq.XElement(ns+"SegmentURL",new System.Xml.Linq.XAttribute("media",local)));
+                            newList.Add(new XElement(ns+"SegmentURL",new XAttribute("media",local)));
                         }
                         selected.Add(newList);
                     }
@@ -101,9 +101,9 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                     {
                         var media=segTpl.Attribute("media")?.Value;
                         if(string.IsNullOrWhiteSpace(media))throw new IOException("unsupported_dash_template");
-                        var newList=new System.Xml.Linq.XElement(ns+"SegmentList");
+                        var newList=new XElement(ns+"SegmentList");
                         foreach(var a in segTpl.Attributes().Where(a=>a.Name.LocalName is "timescale" or "duration" or "presentationTimeOffset"))newList.SetAttributeValue(a.Name,a.Value);
-                        var timeline=segTpl.Element(ns+"SegmentTimeline");if(timeline!=null)newList.Add(new System.Xml.Linq.XElement(timeline));
+                        var timeline=segTpl.Element(ns+"SegmentTimeline");if(timeline!=null)newList.Add(new XElement(timeline));
                         var init=segTpl.Attribute("initialization")?.Value;
                         if(!string.IsNullOrWhiteSpace(init))
                         {
@@ -113,7 +113,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                             var local=DashLocalName(e,id,uri);
                             var path=Path.Combine(_root,local);
                             resources.Add(new(id++,uri,null,null,path,local));
-                            newList.Add(new System.Xml.Linq.XElement(ns+"Initialization",new System.Xml.Linq.XAttribute("sourceURL",local)));
+                            newList.Add(new XElement(ns+"Initialization",new XAttribute("sourceURL",local)));
                         }
                         // The order of SegmentURL entries follows the timeline expansion, which
                         // keeps playback order equal to download order.
@@ -124,7 +124,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                             var local=DashLocalName(e,id,uri);
                             var path=Path.Combine(_root,local);
                             resources.Add(new(id++,uri,null,null,path,local));
-                            newList.Add(new System.Xml.Linq.XElement(ns+"SegmentURL",new System.Xml.Linq.XAttribute("media",local)));
+                            newList.Add(new XElement(ns+"SegmentURL",new XAttribute("media",local)));
                         }
                         selected.Add(newList);
                     }
@@ -138,12 +138,12 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                         var local=DashLocalName(e,id,uri);
                         var path=Path.Combine(_root,local);
                         resources.Add(new(id++,uri,null,null,path,local));
-                        var baseElement=new System.Xml.Linq.XElement(ns+"BaseURL",local);
+                        var baseElement=new XElement(ns+"BaseURL",local);
                         selected.AddFirst(baseElement);
                         // The new BaseURL is recorded so that the later sweep of remote BaseURL
                         // elements keeps it.
                         declaredBaseUrls.Add(baseElement);
-                        if(segBase!=null)selected.Add(new System.Xml.Linq.XElement(segBase));
+                        if(segBase!=null)selected.Add(new XElement(segBase));
                     }
                 }
             }
@@ -206,7 +206,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             var part=Partial(e);
             // The manifest goes to the partial path first, so a finished file never exists
             // half-written.
-            await File.WriteAllTextAsync(part,doc.ToString(System.Xml.Linq.SaveOptions.DisableFormatting),System.Text.Encoding.UTF8,token);
+            await File.WriteAllTextAsync(part,doc.ToString(SaveOptions.DisableFormatting),System.Text.Encoding.UTF8,token);
             token.ThrowIfCancellationRequested();
             lock(_sync)
             {

@@ -94,7 +94,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
         catch (UnauthorizedAccessException) { }
     }
 
-    private long StorageLimitBytes => (long)_storageLimitGb * 1024L * 1024L * 1024L;
+    private long StorageLimitBytes => _storageLimitGb * 1024L * 1024L * 1024L;
 
     /// <summary>
     /// Call only while holding _sync.
