@@ -220,16 +220,16 @@ internal sealed partial class OfflineDownloadManager
                 out var segmentLength) || segmentLength <= 0 ||
             periodDuration is null)
             throw new IOException("unsupported_dash_template");
-        var segmentsPerSecond = long.TryParse(
+        var unitsPerSecond = long.TryParse(
             template.Attribute("timescale")?.Value,
-            out var timescale2) && timescale2 > 0 ? timescale2 : 1;
+            out var templateTimescale) && templateTimescale > 0 ? templateTimescale : 1;
         // The count is rounded up so a partial last segment is still fetched. For example, a 61 s
         // period at timescale 1 with duration 4 gives 16 segments.
-        var count2 = (long)Math.Ceiling(
-            periodDuration.Value.TotalSeconds * segmentsPerSecond / segmentLength);
-        if (count2 <= 0 || count2 > 20000)
+        var segmentCount = (long)Math.Ceiling(
+            periodDuration.Value.TotalSeconds * unitsPerSecond / segmentLength);
+        if (segmentCount <= 0 || segmentCount > 20000)
             throw new IOException("dash_too_many_segments");
-        for (long i = 0; i < count2; i++)
+        for (long i = 0; i < segmentCount; i++)
             output.Add((start + i, i * segmentLength));
         return output;
     }

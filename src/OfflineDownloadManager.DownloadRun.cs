@@ -93,11 +93,11 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                 Publish();
                 return;
             }
-            var token = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
             // The token is registered under the lock before the download starts, so a concurrent
             // retry or resume sees the entry as running.
-            _running[e.Id] = token;
-            _ = DownloadAsync(e, url, token);
+            _running[e.Id] = cts;
+            _ = DownloadAsync(e, url, cts);
         }
     }
 
@@ -227,8 +227,8 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             _autoPaused.Clear();
             // Cancelling sends each running download through its cancellation path, which returns
             // early once disposed is set.
-            foreach (var token in _running.Values)
-                token.Cancel();
+            foreach (var cts in _running.Values)
+                cts.Cancel();
         }
         Save();
     }

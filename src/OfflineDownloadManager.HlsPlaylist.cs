@@ -15,17 +15,17 @@ internal sealed partial class OfflineDownloadManager : IDisposable
         // master that points to another master ends the loop and reaches the throw after it.
         for (var depth = 0; depth < 2; depth++)
         {
-            var response = await SendSafeMediaWithFinalUriAsync(currentUri, 0, token, null);
+            var sent = await SendSafeMediaWithFinalUriAsync(currentUri, 0, token);
             // Later relative lines resolve against the final URI after redirects, not the
             // requested one.
-            currentUri = response.Item2;
-            using var response0 = response.Item1;
-            response0.EnsureSuccessStatusCode();
+            currentUri = sent.FinalUri;
+            using var response = sent.Response;
+            response.EnsureSuccessStatusCode();
             // The header check rejects early, but Content-Length can be missing, so the read loop
             // enforces the same 1 MiB limit on the bytes actually received.
-            if (response0.Content.Headers.ContentLength > 1024 * 1024)
+            if (response.Content.Headers.ContentLength > 1024 * 1024)
                 throw new IOException("hls_playlist_too_large");
-            await using var stream = await response.Item1.Content.ReadAsStreamAsync(token);
+            await using var stream = await response.Content.ReadAsStreamAsync(token);
             using var bytes = new MemoryStream();
             var buffer = new byte[16 * 1024];
             int read;

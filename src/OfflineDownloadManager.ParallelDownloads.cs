@@ -54,7 +54,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             var path = ParallelPiece(e, i);
             var expected = range.End - range.Start + 1;
             if (progress[i] >= expected) return;
-            var done = progress[i] > 0;
+            var resumed = progress[i] > 0;
             using HttpRequestMessage request = new(HttpMethod.Get, url);
             ApplyProviderDownloadHeaders(request);
             request.Headers.Range = new(range.Start + progress[i], range.End);
@@ -101,7 +101,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
             await output.FlushAsync(token);
             // A resumed piece that ends at the wrong length is reported as stale, and a fresh one
             // as incomplete.
-            if (new FileInfo(path).Length != expected) throw new IOException(done ? "stale_progressive_part" : "incomplete_download");
+            if (new FileInfo(path).Length != expected) throw new IOException(resumed ? "stale_progressive_part" : "incomplete_download");
         }));
         token.ThrowIfCancellationRequested();
         if (progress.Sum() != plan.TotalBytes) throw new IOException("incomplete_download");

@@ -52,7 +52,7 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                     // The losing Representations are removed from the document, so the player can
                     // only choose the copy that was downloaded.
                     foreach(var other in reps.Where(r=>!ReferenceEquals(r,selected)).ToList())other.Remove();
-                    var rep=selected.Attribute("id")?.Value??$"r{id}";
+                    var representationId=selected.Attribute("id")?.Value??$"r{id}";
                     long.TryParse(selected.Attribute("bandwidth")?.Value,out var bandwidth);
                     var repBase=ResolveDashBase(manifestUrl,selected,ns);
                     var segList=selected.Element(ns+"SegmentList")??set.Element(ns+"SegmentList");
@@ -108,8 +108,8 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                         if(!string.IsNullOrWhiteSpace(init))
                         {
                             // The initialization template is expanded with number and time 0.
-                            var initial=ExpandDashTemplate(init,rep,bandwidth,0,0);
-                            var uri=ResolveDashResource(manifestUrl,repBase,initial);
+                            var expanded=ExpandDashTemplate(init,representationId,bandwidth,0,0);
+                            var uri=ResolveDashResource(manifestUrl,repBase,expanded);
                             var local=DashLocalName(e,id,uri);
                             var path=Path.Combine(_root,local);
                             resources.Add(new(id++,uri,null,null,path,local));
@@ -119,8 +119,8 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                         // keeps playback order equal to download order.
                         foreach(var (number,time) in ExpandDashTimeline(segTpl,ns,periodDuration))
                         {
-                            var initial=ExpandDashTemplate(media,rep,bandwidth,number,time);
-                            var uri=ResolveDashResource(manifestUrl,repBase,initial);
+                            var expanded=ExpandDashTemplate(media,representationId,bandwidth,number,time);
+                            var uri=ResolveDashResource(manifestUrl,repBase,expanded);
                             var local=DashLocalName(e,id,uri);
                             var path=Path.Combine(_root,local);
                             resources.Add(new(id++,uri,null,null,path,local));
@@ -176,25 +176,25 @@ internal sealed partial class OfflineDownloadManager : IDisposable
                     token.ThrowIfCancellationRequested();
                     long current=0;
                     for(int slot=0;slot<progress.Length;slot++)current+=Interlocked.Read(ref progress[slot]);
-                    var safeCurrent=received+current;
+                    var downloadedNow=received+current;
                     var elapsed=Stopwatch.GetElapsedTime(meterAt);
                     // Speed is bytes since the last report divided by the time since it. For
                     // example, 2,000,000 bytes in 0.4 s gives 5,000,000 B/s.
-                    long speed=elapsed.TotalMilliseconds<=0?0:Math.Max(0,(long)((safeCurrent-meterBytes)/elapsed.TotalSeconds));
+                    long speed=elapsed.TotalMilliseconds<=0?0:Math.Max(0,(long)((downloadedNow-meterBytes)/elapsed.TotalSeconds));
                     int segmentsDone=batchStart+tasks.Count(task=>task.IsCompletedSuccessfully);
                     // Percentage is capped at 99.9 so that only the completion step below can
                     // report 100.
-                    double percentage=declaredTotal>0?Math.Clamp(safeCurrent*100.0/declaredTotal,0,99.9):Math.Clamp(segmentsDone*100.0/resources.Count,0,99.9);
+                    double percentage=declaredTotal>0?Math.Clamp(downloadedNow*100.0/declaredTotal,0,99.9):Math.Clamp(segmentsDone*100.0/resources.Count,0,99.9);
                     lock(_sync)
                     {
-                        e.DownloadedBytes=safeCurrent;
+                        e.DownloadedBytes=downloadedNow;
                         e.TotalBytes=declaredTotal;
                         e.Percentage=percentage;
                         e.SpeedBytesPerSecond=speed;
                     }
                     EnsureActiveStorageAvailable();
-                    _notify(new{type="offline.progress",id=e.Id,downloadedBytes=safeCurrent,totalBytes=declaredTotal,percentage,speedBytesPerSecond=speed});
-                    meterAt=Stopwatch.GetTimestamp();meterBytes=safeCurrent;
+                    _notify(new{type="offline.progress",id=e.Id,downloadedBytes=downloadedNow,totalBytes=declaredTotal,percentage,speedBytesPerSecond=speed});
+                    meterAt=Stopwatch.GetTimestamp();meterBytes=downloadedNow;
                 }
                 // Awaiting the batch rethrows the first failure, which aborts the whole download.
                 var sizes=await joined;received+=sizes.Sum();

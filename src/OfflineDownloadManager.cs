@@ -274,12 +274,12 @@ internal sealed partial class OfflineDownloadManager : IDisposable
     {
         lock (_sync)
         {
-            var paused = _entries.Values.ToList();
-            var index = Path.Combine(_root, "index.json.tmp");
+            var entries = _entries.Values.ToList();
+            var temp = Path.Combine(_root, "index.json.tmp");
             try
             {
-                File.WriteAllText(index, JsonSerializer.Serialize(paused));
-                File.Move(index, Path.Combine(_root, "index.json"), overwrite: true);
+                File.WriteAllText(temp, JsonSerializer.Serialize(entries));
+                File.Move(temp, Path.Combine(_root, "index.json"), overwrite: true);
             }
             catch (IOException) { }
         }
